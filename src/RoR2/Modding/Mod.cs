@@ -110,14 +110,14 @@ namespace RoR2.Modding
             [MethodImpl(MethodImplOptions.NoInlining)]
             get => _preLaunchAssemblyPath;
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal set => _preLaunchAssemblyPath = value.HasValue ? directory.Path / value.Value : null;
+            internal set => _preLaunchAssemblyPath = value.HasValue ? directory.Path / value.Value : (UPath?)null;
         }
         public UPath? postLaunchAssemblyPath
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get => _postLaunchAssemblyPath;
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal set => _postLaunchAssemblyPath = value.HasValue ? directory.Path / value.Value : null;
+            internal set => _postLaunchAssemblyPath = value.HasValue ? directory.Path / value.Value : (UPath?)null;
         }
         public Assembly preLaunchAssembly
         {
