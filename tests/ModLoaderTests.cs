@@ -41,7 +41,7 @@ public class ModLoaderTests
     [Fact]
     public void ReadsEachInstalledModsMetadata()
     {
-        var fileSystem = Game(null, ("a", "'name': 'A', 'version': '1.0', 'author': 'me', 'dependencies': [{'identifier': 'b', 'version': '2.0'}], 'preLaunchAssemblyPath': 'x/a.dll'"), ("b", "'version': '2.0'"));
+        var fileSystem = Game(null, ("a", "'name': 'A', 'version': '1.0', 'author': 'me', 'dependencies': [{'identifier': 'b', 'version': '2.0'}], 'preLaunchAssemblyPath': 'x/a.dll'"), ("b", "'version': '2.0', 'postLaunchAssemblyPath': ''"));
         fileSystem.CreateDirectory("/Mods/empty");
         var a = Find(new ModLoader(fileSystem), "a");
 
@@ -51,6 +51,7 @@ public class ModLoaderTests
         Assert.Equal(("b", "2.0"), (a.dependencies.Single().identifier, a.dependencies.Single().version));
         Assert.Equal(new UPath("/Mods/a/x/a.dll"), a.preLaunchAssemblyPath);
         Assert.Null(a.postLaunchAssemblyPath);
+        Assert.Null(Find(ModLoader.instance, "b").postLaunchAssemblyPath);
         Assert.Empty(new ModLoader(new MemoryFileSystem()).allInstalledModsReadOnly);
     }
 
@@ -78,10 +79,11 @@ public class ModLoaderTests
     [Fact]
     public void ShowsEachDependencyErrorAsTheGameDoes()
     {
-        var loader = new ModLoader(Game("{'enabledMods': ['a', 'b', 'c']}", ("a", "'version': '1.0'"), ("b", "'dependencies': [{'identifier': 'x'}]"), ("c", "'dependencies': [{'identifier': 'a', 'version': '2.0'}]")));
+        var loader = new ModLoader(Game("{'enabledMods': ['a', 'b', 'c', 'd']}", ("a", "'version': '1.0'"), ("b", "'dependencies': [{'identifier': 'x'}]"), ("c", "'dependencies': [{'identifier': 'a', 'version': '2.0'}]"), ("d", "'dependencies': [{'identifier': 'e'}]"), ("e", "'version': '1.0'")));
 
         Assert.Null(Find(loader, "a").loadError);
-        Assert.Equal("Failed to load mod 'b' because it requires mod 'x', which isn't installed", Find(loader, "b").loadError.Message);
+        Assert.Equal("Failed to load mod 'b' because it requires mod 'x', which isn't installed or enabled", Find(loader, "b").loadError.Message);
+        Assert.IsType<DependencyNotInstalledException>(Find(loader, "d").loadError);
         var badVersion = Assert.IsType<DependencyBadVersionException>(Find(loader, "c").loadError);
         Assert.Equal("Failed to load mod 'c' because it requires mod 'a', version '2.0', but version '1.0' is installed", badVersion.Message);
         Assert.Equal("1.0", badVersion.installedVersion);

@@ -18,7 +18,7 @@ namespace RoR2.Modding
     {
         public override string Message
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get => $"Failed to load mod '{mod.identifier}' because it requires mod '{dependency.identifier}', which isn't installed";
+            [MethodImpl(MethodImplOptions.NoInlining)] get => $"Failed to load mod '{mod.identifier}' because it requires mod '{dependency.identifier}', which isn't installed or enabled";
         }
     }
     public class DependencyBadVersionException : DependencyException

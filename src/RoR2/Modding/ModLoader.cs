@@ -110,8 +110,8 @@ namespace RoR2.Modding
                 directory = directory,
                 fileSystem = new SubFileSystem(fileSystem, directory.Path, false),
                 dependencies = metadata["dependencies"].Children.Select(node => new Mod.Dependency { identifier = node["identifier"].Value, version = node["version"].Value }).ToArray(),
-                preLaunchAssemblyPath = metadata["preLaunchAssemblyPath"].Value is { } preLaunchPath ? preLaunchPath : (UPath?)null,
-                postLaunchAssemblyPath = metadata["postLaunchAssemblyPath"].Value is { } postLaunchPath ? postLaunchPath : (UPath?)null
+                preLaunchAssemblyPath = metadata["preLaunchAssemblyPath"].Value is { Length: > 0 } preLaunchPath ? preLaunchPath : (UPath?)null,
+                postLaunchAssemblyPath = metadata["postLaunchAssemblyPath"].Value is { Length: > 0 } postLaunchPath ? postLaunchPath : (UPath?)null
             };
         }
 
@@ -123,7 +123,7 @@ namespace RoR2.Modding
                 for (var i = 0; i < mod.dependencies.Length; i++)
                 {
                     var dependency = mod.dependencies[i];
-                    if (!modsByIdentifier.TryGetValue(dependency.identifier, out var installedMod))
+                    if (!modsByIdentifier.TryGetValue(dependency.identifier, out var installedMod) || !allEnabledMods.Contains(installedMod))
                         mod.SetLoadError(new DependencyNotInstalledException { mod = mod, dependency = dependency });
                     else if (!string.IsNullOrEmpty(dependency.version) && dependency.version != installedMod.version)
                         mod.SetLoadError(new DependencyBadVersionException { mod = mod, dependency = dependency, installedVersion = installedMod.version });
