@@ -86,7 +86,7 @@ namespace RoR2.Modding
             {
                 AddInDependencyOrder(mod, visited, dependencyOrder);
             }
-            allEnabledModsByDependencyOrder = dependencyOrder.Where(allEnabledMods.Contains).ToArray();
+            allEnabledModsByDependencyOrder = dependencyOrder.ToArray();
 
             foreach (var mod in allEnabledMods)
             {
