@@ -172,11 +172,10 @@ namespace RoR2.Modding
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void PropagateLoadError([NotNull] Mod dependent)
         {
-            var dependencyWontLoadException = dependent._dependencies.First(d => d.resolvedMod == this);
             dependent.SetLoadError(new DependencyWontLoadException
             {
                 mod = dependent,
-                dependency = dependencyWontLoadException,
+                dependency = dependent._dependencies.First(d => d.resolvedMod == this),
                 reason = _loadError
             });
         }
