@@ -142,12 +142,12 @@ namespace RoR2.Modding
         }
         public Exception loadError
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get => _loadError!;
+            [MethodImpl(MethodImplOptions.NoInlining)] get => _loadError;
             [MethodImpl(MethodImplOptions.NoInlining)] private set => _loadError = value;
         }
         public IReadOnlyCollection<Mod> dependents
         {
-            [MethodImpl(MethodImplOptions.NoInlining)] get => _dependents!;
+            [MethodImpl(MethodImplOptions.NoInlining)] get => _dependents;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

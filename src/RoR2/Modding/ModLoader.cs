@@ -46,8 +46,8 @@ namespace RoR2.Modding
 
         Type gameDataType;
 
-        [NotNull, PublicAPI] public IReadOnlyCollection<Mod> allInstalledModsReadOnly { [MethodImpl(MethodImplOptions.NoInlining)] get => _allInstalledModsReadOnly!; }
-        [NotNull, PublicAPI] public IReadOnlyCollection<Mod> allEnabledModsReadOnly { [MethodImpl(MethodImplOptions.NoInlining)] get => _allEnabledModsReadOnly!; }
+        [NotNull, PublicAPI] public IReadOnlyCollection<Mod> allInstalledModsReadOnly { [MethodImpl(MethodImplOptions.NoInlining)] get => _allInstalledModsReadOnly; }
+        [NotNull, PublicAPI] public IReadOnlyCollection<Mod> allEnabledModsReadOnly { [MethodImpl(MethodImplOptions.NoInlining)] get => _allEnabledModsReadOnly; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ModLoader(IFileSystem fileSystem)
